@@ -242,7 +242,7 @@ namespace CML18_LogExtraction {
                     // for the maximum of 10 tries (or until the device answers) 
                     RaiseStatusEvent(50, $"Sending request to device ({i}) ...");
                     SendStartMessage(); // send the request to the device
-                    err = IsResponseAvailable(); // check if the device has answered
+                    err = !IsResponseAvailable(); // check if the device has answered
                 }
 
                 // Start the file transmission
@@ -360,11 +360,11 @@ namespace CML18_LogExtraction {
                     // The trailing separator makes the prefix test reject sibling folders. For
                     // example, with path "C:\out", a target "C:\outx\a" does not start with
                     // "C:\out\".
-                    var basePath = Path.GetFullPath(_destinationPath + "\\");
+                    var basePath = Path.GetFullPath(_destinationPath + Path.DirectorySeparatorChar);
                     foreach (var entry in zip.Entries) {
                         // FullName may contain "..". GetFullPath resolves it, so the prefix check
                         // below sees the real target.
-                        var targetPath = Path.GetFullPath(_destinationPath + "\\" + entry.FullName);
+                        var targetPath = Path.GetFullPath(_destinationPath + Path.DirectorySeparatorChar + entry.FullName);
                         if (!targetPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase)) {
                             throw new IOException("ZIP entry is outside of the destination path.");
                         }

@@ -1,4 +1,3 @@
-using CML18_LogExtraction.helperclasses;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
