@@ -57,6 +57,7 @@ namespace CML18_LogExtraction {
         private CML18FileTypes _current_logFile; // the logfile which is currently tranmitted
 
         private string _destinationPath; // the path where the logbook should be saved after reception
+        private bool _extractionFailed; // is true when the received ZIP file could not be extracted
 
         #endregion
 
@@ -201,6 +202,7 @@ namespace CML18_LogExtraction {
             // Set before the thread starts, because the retry loop and the XModem loop both stop
             // as soon as it is false.
             _run = true;
+            _extractionFailed = false;
             try {
                 ConfigureDataCommunication();
                 _protocol.Reset();
@@ -208,6 +210,7 @@ namespace CML18_LogExtraction {
             } catch (Exception) {
                 // If the port cannot be opened, the thread never starts, and this event is the
                 // only report of the failure.
+                _run = false;
                 RaiseTransferFinishedEvent(true, "Error while opening the Serial port." );
             }
         }
@@ -266,7 +269,7 @@ namespace CML18_LogExtraction {
                 // answer to the request, counts as failure.
                 if (_protocol.NumErrors > 0 | err) {
                     RaiseTransferFinishedEvent(true,"Error during communication."); // Create an end of transmission event
-                } else {
+                } else if (!_extractionFailed) { // EndOfFile has already reported a failed extraction
                     RaiseTransferFinishedEvent(false); // Create an end of transmission event
                 }
             } catch (Exception) {
@@ -356,7 +359,7 @@ namespace CML18_LogExtraction {
                 // open the created Zip file
                 // and extract it
                 try {
-                    var zip = ZipFile.Open(filename, ZipArchiveMode.Read);
+                    using var zip = ZipFile.Open(filename, ZipArchiveMode.Read);
                     // The trailing separator makes the prefix test reject sibling folders. For
                     // example, with path "C:\out", a target "C:\outx\a" does not start with
                     // "C:\out\".
@@ -371,6 +374,7 @@ namespace CML18_LogExtraction {
                         entry.ExtractToFile(targetPath, true);
                     }
                 } catch (Exception) {
+                    _extractionFailed = true;
                     RaiseTransferFinishedEvent(true, "Error during ZIP-file extraction.");
                 }
             }

@@ -125,9 +125,9 @@ namespace CML18_LogExtraction
         }
         private void comPortRefresh(object sender, EventArgs e)
         {
-            // Runs on a thread pool thread every second. The property change notifications raised
-            // from here reach the bindings off the UI thread.
-            Task.Run(() =>
+            // Runs on the UI thread every second, so the port list and the selection are only
+            // written where the bindings use them, one tick after the other.
+            Dispatcher.Invoke(() =>
             {
                 _serialPortItems = SystemInformation.SystemComPorts;
                 RaisePropertyChanged("SerialPortItems");

@@ -19,12 +19,14 @@ namespace CML18_LogExtraction
             {
                 var detectedComPorts = new List<string>();
 
-                var searcher =
+                using var searcher =
                     new ManagementObjectSearcher(
                         "root\\CIMV2",
                         "SELECT * FROM Win32_PnPEntity");
+                using var queryResult = searcher.Get();
 
-                foreach (ManagementObject queryObj in searcher.Get()) {
+                foreach (ManagementObject queryObj in queryResult) {
+                    using var managementObject = queryObj; // released when this pass of the loop ends
                     if (queryObj["Caption"] == null) continue;
 
                     var caption = queryObj["Caption"].ToString();

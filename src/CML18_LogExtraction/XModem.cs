@@ -197,12 +197,17 @@ namespace CML18_LogExtraction {
                             // The second byte must be the one's complement of the block number.
                             // For example, 0x01 must be followed by 0xFE.
                             if ((buffer[0] ^ buffer[1]) == 0xff) {
-                                // Any number except the next expected one aborts the transfer,
-                                // including a repeat of the last block.
+                                // A repeat of the last block, sent again because its ACK was
+                                // lost, is read, acknowledged and dropped. Any other number except
+                                // the next expected one aborts the transfer.
                                 if (buffer[0] == n) {
                                     _number = n;
                                     _state = States.ReceivingPacket;
                                     _number = buffer[0];
+                                } else if (buffer[0] == _number) {
+                                    _receiveBytes(new byte[_bufferSize + 2], 0, _bufferSize + 2);
+                                    sendACK();
+                                    _state = States.ReceiveStart;
                                 } else {
                                     _state = States.Error;
                                 }
@@ -257,14 +262,24 @@ namespace CML18_LogExtraction {
                 _number_of_sent_C++;
 
                 // Only timeouts while waiting for a start byte count towards aborting. Other
-                // timeouts restart from Idle, which sends a fresh 'C'.
+                // timeouts before the first block restart from Idle, which sends a fresh 'C'; later
+                // ones send a NAK, so the sender repeats its block.
                 if (_state == States.ReceiveStart && _number_of_sent_C > 5) {
                     sendCAN();
                     _numErrors++;
                     return false;
                 }
 
-                _state = States.Idle;
+                // A block cut short has already taken its number, which is given back.
+                if (_state == States.ReceivingPacket || _state == States.ReceivingCRC) {
+                    _number--;
+                }
+
+                if (_number == 0) {
+                    _state = States.Idle;
+                } else {
+                    sendNAK();
+                }
             }
 
             // More than 10 errors in one transfer cancels it. Idle resets the count.

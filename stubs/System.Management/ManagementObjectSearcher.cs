@@ -6,23 +6,30 @@ using System.Collections.Generic;
 using System.IO;
 
 namespace System.Management {
-    public class ManagementObjectSearcher {
+    // Dispose has nothing to release in this stand-in, which holds no native WMI objects.
+    public class ManagementObjectSearcher : IDisposable {
         private readonly string _className;
 
         public ManagementObjectSearcher(string scope, string query) {
             _className = query.Substring(query.LastIndexOf(" FROM ", StringComparison.OrdinalIgnoreCase) + 6).Trim();
         }
 
-        public IEnumerable<ManagementObject> Get() {
-            var objects = new List<ManagementObject>();
+        public ManagementObjectCollection Get() {
+            var objects = new ManagementObjectCollection();
             foreach (var file in Directory.GetFiles(Directory.GetCurrentDirectory(), "*." + _className)) {
                 objects.Add(new ManagementObject(File.ReadAllLines(file)));
             }
             return objects;
         }
+
+        public void Dispose() { }
     }
 
-    public class ManagementObject {
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable {
+        public void Dispose() { }
+    }
+
+    public class ManagementObject : IDisposable {
         // Property names match case-insensitively, as in WMI.
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -37,5 +44,7 @@ namespace System.Management {
 
         // An unknown property is null.
         public object this[string propertyName] => _properties.TryGetValue(propertyName, out var value) ? value : null;
+
+        public void Dispose() { }
     }
 }

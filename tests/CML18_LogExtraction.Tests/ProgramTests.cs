@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 // One Meter at a time: a stopped Meter's pseudo terminal may be handed to the next one, which would
@@ -42,6 +44,24 @@ namespace CML18_LogExtraction.Tests {
             Assert.Contains("The transfer finished.", output);
             Assert.Equal(File.ReadAllBytes(Path.Combine(_meter.Folder, file)),
                 File.ReadAllBytes(Path.Combine(_meter.Folder, $"logs-{logbook}", file)));
+        }
+
+        // The window's path: one CML18 whose finish event is the only report of a transfer.
+        [Fact]
+        public void AFailedExtractionIsTheOnlyFinishReport() {
+            var destination = Path.Combine(_meter.Folder, "logs-failed");
+            Directory.CreateDirectory(Path.Combine(destination, "grabsample.csv")); // a folder in the file's place
+            var reports = new List<(bool WithErrors, string Message)>();
+            var cml18 = new CML18(Path.Combine(_meter.Folder, "COM7"), destination);
+            cml18.TransferFinishedEvent += (withErrors, message) => reports.Add((withErrors, message));
+
+            cml18.ReadFile(CML18.CML18FileTypes.GrabSampleLog);
+            while (cml18.IsRunning) {
+                Thread.Sleep(50);
+            }
+            Thread.Sleep(500); // the read thread closes the port and reports after IsRunning ends
+
+            Assert.Equal(new[] { (true, "Error during ZIP-file extraction.") }, reports);
         }
 
         [Theory]

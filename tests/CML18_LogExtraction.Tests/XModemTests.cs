@@ -68,6 +68,23 @@ namespace CML18_LogExtraction.Tests {
         }
 
         [Fact]
+        public void ATimeoutAfterABlockAsksForTheNextBlockAgain() {
+            var packets = new List<int>();
+            _xmodem.PacketReceivedEvent += (number, data) => packets.Add(number);
+            Receive(new byte[] { SOH, 1, 0xFE }, new byte[128], new byte[] { 0, 0 });
+            for (var i = 0; i < 6; i++) { // 'C', block 1 in four steps, and a timeout
+                Assert.True(_xmodem.TriggerStatemachine());
+            }
+            Receive(new byte[] { SOH, 2, 0xFD }, new byte[128], new byte[] { 0, 0 }, new[] { EOT });
+
+            Assert.True(TriggerUntilStopped());
+
+            Assert.Equal(new byte[] { (byte)'C', ACK, NAK, ACK, ACK }, _sent);
+            Assert.Equal(new[] { 1, 2 }, packets);
+            Assert.Equal(new[] { false }, _stopped);
+        }
+
+        [Fact]
         public void AnOutOfSequenceBlockIsCancelled() {
             Receive(new byte[] { SOH, 2, 0xFD }, new byte[128], new byte[] { 0, 0 });
 
