@@ -14,8 +14,7 @@ namespace CML18_LogExtraction {
         private int _numErrors; // the number of errors occured
 
         // counter of the timeouts while waiting for the start of a packet
-        // ReSharper disable once InconsistentNaming
-        private int _number_of_sent_C = 0;
+        private int _numberOfTimeouts = 0;
 
 
         // Various enums for the XModem communication
@@ -119,7 +118,7 @@ namespace CML18_LogExtraction {
         private void sendNAK() {
             _sendByte((byte)XModemSymbols.NACK);
             // After a NAK the sender repeats the block, so the machine waits for a new start byte.
-            _state = States.ReceiveStart; ;
+            _state = States.ReceiveStart;
         }
 
         private void sendACK() {
@@ -132,7 +131,7 @@ namespace CML18_LogExtraction {
 
         public void Reset() {
             _state = States.Idle; // Set the state to 'Idle'
-            _number_of_sent_C = 0; // Set the number of sent 'C'-symbols to 0
+            _numberOfTimeouts = 0; // Set the number of timeouts to 0
         }
         #endregion
 
@@ -158,7 +157,7 @@ namespace CML18_LogExtraction {
                             var buffer = new byte[1]; // receive the start character
 
                             _receiveBytes(buffer, 0, 1);
-                            _number_of_sent_C = 0; // reset the transmitted C-characters
+                            _numberOfTimeouts = 0; // reset the timeouts
 
                             var c = buffer[0];
                             if (c == (byte)XModemSymbols.SOH) {
@@ -203,7 +202,6 @@ namespace CML18_LogExtraction {
                                 if (buffer[0] == n) {
                                     _number = n;
                                     _state = States.ReceivingPacket;
-                                    _number = buffer[0];
                                 } else if (buffer[0] == _number) {
                                     _receiveBytes(new byte[_bufferSize + 2], 0, _bufferSize + 2);
                                     sendACK();
@@ -218,7 +216,6 @@ namespace CML18_LogExtraction {
                         }
                         break;
                     case States.ReceivingPacket: {
-                            _buffer = null;
                             _buffer = new byte[_bufferSize];
 
                             _receiveBytes(_buffer, 0, _bufferSize); // data packet
@@ -259,12 +256,12 @@ namespace CML18_LogExtraction {
                 }
             }
             catch (TimeoutException) {
-                _number_of_sent_C++;
+                _numberOfTimeouts++;
 
                 // Only timeouts while waiting for a start byte count towards aborting. Other
                 // timeouts before the first block restart from Idle, which sends a fresh 'C'; later
                 // ones send a NAK, so the sender repeats its block.
-                if (_state == States.ReceiveStart && _number_of_sent_C > 5) {
+                if (_state == States.ReceiveStart && _numberOfTimeouts > 5) {
                     sendCAN();
                     _numErrors++;
                     return false;
