@@ -103,7 +103,7 @@ namespace CML18_LogExtraction {
             // The protocol reads and writes only through these callbacks, so it never touches the
             // serial port directly.
             _protocol = new XModem {
-                ReceiveBytes = ReadByte, 
+                ReceiveBytes = ReadBytes, 
                 SendByte = WriteByte
             };
 
@@ -241,7 +241,7 @@ namespace CML18_LogExtraction {
 
                 // Up to 10 requests are sent. err becomes false once the device answers, and that
                 // ends the loop.
-                for (var i = 0; i < 10 & err && _run; i++) {
+                for (var i = 0; i < 10 && err && _run; i++) {
                     // for the maximum of 10 tries (or until the device answers) 
                     RaiseStatusEvent(50, $"Sending request to device ({i}) ...");
                     SendStartMessage(); // send the request to the device
@@ -252,7 +252,7 @@ namespace CML18_LogExtraction {
                 ConfigureDataCommunication(); // configure the communication for XModem transmission
                 // A short pause after switching to XModem settings, before the first 'C' is sent.
                 Thread.Sleep(100);
-                RaiseStatusEvent(75, $"Wait for response of device...");
+                RaiseStatusEvent(75, "Wait for response of device...");
                 // Runs until the XModem machine gives up, EndOfFile clears _run after a good EOT,
                 // or Close clears it.
                 while (!err && _run) {
@@ -265,9 +265,8 @@ namespace CML18_LogExtraction {
 
                 _serialPort.Close(); // close the serial port
                 _serialPort.Dispose();
-                // A bitwise OR, so both sides are always evaluated. Any protocol error, or no
-                // answer to the request, counts as failure.
-                if (_protocol.NumErrors > 0 | err) {
+                // Any protocol error, or no answer to the request, counts as failure.
+                if (_protocol.NumErrors > 0 || err) {
                     RaiseTransferFinishedEvent(true,"Error during communication."); // Create an end of transmission event
                 } else if (!_extractionFailed) { // EndOfFile has already reported a failed extraction
                     RaiseTransferFinishedEvent(false); // Create an end of transmission event
@@ -304,13 +303,11 @@ namespace CML18_LogExtraction {
             // The device has 2 s to answer. The answer is only checked for presence, and it is
             // then discarded.
             Thread.Sleep(2000);
-            // The name is inverted: the value is true when bytes did arrive, which the caller
-            // treats as success.
-            var err = _serialPort.BytesToRead > 0;
+            var answered = _serialPort.BytesToRead > 0;
 
             _serialPort.DiscardInBuffer();
 
-            return err;
+            return answered;
         }
 
         // This function is called whenever a XModem packet is received
@@ -381,7 +378,7 @@ namespace CML18_LogExtraction {
         }
 
         // Functions for *reading or writing from or to the serial port*
-        private void ReadByte(byte[] buffer, int offset, int numberOfBytes) {
+        private void ReadBytes(byte[] buffer, int offset, int numberOfBytes) {
             var timeout = 0;
 
             while (_serialPort.BytesToRead < numberOfBytes) {

@@ -17,7 +17,7 @@ namespace CML18_LogExtraction.Tests {
 
         public XModemTests() {
             _xmodem = new XModem {
-                // An empty line is a timeout, as CML18.ReadByte reports it.
+                // An empty line is a timeout, as CML18.ReadBytes reports it.
                 ReceiveBytes = (buffer, offset, count) => {
                     for (var i = 0; i < count; i++) {
                         if (_line.Count == 0) {
