@@ -32,10 +32,9 @@ namespace CML18_LogExtraction
                     var caption = queryObj["Caption"].ToString();
                     if (!caption.Contains("(COM")) continue;
 
-                    var index = caption.IndexOf("(COM");       
                     // The port name is taken from the caption. For example, "USB Serial (COM5)"
                     // gives "COM5".
-                    var ComPort = caption.Substring(caption.IndexOf("(COM") + 1).TrimEnd(')');
+                    var comPort = caption.Substring(caption.IndexOf("(COM") + 1).TrimEnd(')');
 
                     var deviceId = queryObj["deviceid"].ToString();
 
@@ -44,14 +43,12 @@ namespace CML18_LogExtraction
                     if (vidStartPos == -1 || pidStartPos == -1) continue;
 
                     // Four hex digits follow each of "VID_" and "PID_" in the device id.
-                    var vid = deviceId.Substring(vidStartPos + "VID_".Length);
-                    var Vid = vid.Substring(0, 4);
+                    var vid = deviceId.Substring(vidStartPos + "VID_".Length, 4);
 
-                    var pid = deviceId.Substring(pidStartPos + "PID_".Length);
-                    var Pid = pid.Substring(0, 4);
+                    var pid = deviceId.Substring(pidStartPos + "PID_".Length, 4);
 
-                    if (Pid.ToUpper() != "3003" || Vid.ToUpper() != "174A") continue;
-                    detectedComPorts.Add(ComPort);
+                    if (pid.ToUpper() != "3003" || vid.ToUpper() != "174A") continue;
+                    detectedComPorts.Add(comPort);
 
                 }
 
