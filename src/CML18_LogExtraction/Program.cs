@@ -1,8 +1,4 @@
 using System;
-using System.Resources;
-using System.Windows;
-using System.Windows.Markup;
-using System.Windows.Resources;
 
 namespace CML18_LogExtraction {
     /// <summary>
